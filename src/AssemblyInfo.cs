@@ -1,0 +1,6 @@
+namespace DeepL.Views.Installer
+{
+    internal class AssemblyInfo
+    {
+    }
+}
