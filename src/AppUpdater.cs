@@ -1,6 +1,7 @@
 namespace DeepL.Views.Installer
 {
     using System;
+    using System.Reactive.Concurrency;
     using System.Reactive.Disposables;
     using System.Reactive.Linq;
     using System.Windows;

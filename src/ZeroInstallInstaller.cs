@@ -17,6 +17,8 @@ namespace DeepL.Views.Installer
 {
     interface IZeroInstallInstaller : IInstaller, IAutoRunRepository {}
 
+    interface ISquirrelInstaller : IInstaller, IAutoRunRepository {}
+
     class ZeroInstallInstaller : IZeroInstallInstaller
     {
         readonly FeedUri feedUri;

@@ -1,0 +1,7 @@
+namespace DeepL.Utilities.Url
+{
+    public interface IUrl
+    {
+        string FullPathWithQuery { get; }
+    }
+}
