@@ -642,9 +642,9 @@ namespace DeepL.Views.Installer
         }
 
         /// <summary>
-        /// Distinct drops repeats, so setting the same value twice yields one notification.
+        /// DistinctUntilChanged drops repeats, so setting the same value twice yields one notification.
         /// </summary>
-        public IObservable<bool> ObserveIsAutorunEnabled => this.observeIsAutorunEnabled.Distinct().AsObservable();
+        public IObservable<bool> ObserveIsAutorunEnabled => this.observeIsAutorunEnabled.DistinctUntilChanged().AsObservable();
 
         public bool IsAutorunEnabledBusy => false;
 
