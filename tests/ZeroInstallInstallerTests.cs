@@ -1,0 +1,99 @@
+namespace Installer.Tests
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.IO;
+    using System.Threading;
+    using DeepL.ViewModels.Installer;
+    using Moq;
+    using Xunit;
+    using ZeroInstall.Model;
+
+    public class ZeroInstallInstallerTests
+    {
+        [Theory]
+        [InlineData("2.10", true)]
+        [InlineData("2.9", false)]
+        public void CheckForUpdatesRaisesOnlyForAFeedVersionAfterTheRunningOne(string feedVersion, bool isNewer)
+        {
+            using var sandbox = new Sandbox();
+            var installer = sandbox.ZeroInstall(WriteFeed(sandbox, feedVersion));
+            var raised = new ConcurrentQueue<string>();
+            installer.NewVersionDownloaded += (sender, e) => raised.Enqueue(e.Version);
+
+            installer.CheckForUpdates();
+            installer.WaitUntilUpdateComplete();
+
+            Assert.Equal(isNewer ? new[] { "2.10" } : new string[0], raised);
+            sandbox.InstallerViewModel.Verify(
+                viewModel => viewModel.OnIsUpdatedTo(new Version(2, 9), new Version(2, 10)),
+                isNewer ? Times.Once() : Times.Never());
+        }
+
+        [Fact]
+        public void AutorunIsIntegratedInTheBackgroundWhileBusyAndReadBackByANewInstaller()
+        {
+            using var sandbox = new Sandbox();
+            var feed = WriteFeed(sandbox, "1.0");
+            IAutoRunRepository autoRun = sandbox.ZeroInstall(feed);
+            var enabled = new ConcurrentQueue<bool>();
+            var busy = new ConcurrentQueue<bool>();
+            using var enabledSubscription = autoRun.ObserveIsAutorunEnabled.Subscribe(enabled.Enqueue);
+            using var busySubscription = autoRun.ObserveIsAutorunEnabledBusy.Subscribe(busy.Enqueue);
+
+            autoRun.IsAutorunEnabled = true;
+            Assert.True(SpinWait.SpinUntil(() => busy.Count == 3, TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { false, true }, enabled);
+            IAutoRunRepository readBack = sandbox.ZeroInstall(feed);
+            Assert.True(SpinWait.SpinUntil(() => readBack.IsAutorunEnabled, TimeSpan.FromSeconds(10)));
+
+            autoRun.IsAutorunEnabled = false;
+            Assert.True(SpinWait.SpinUntil(() => busy.Count == 5, TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { false, true, false, true, false }, busy);
+            Assert.Equal(new[] { false, true, false }, enabled);
+        }
+
+        [Fact]
+        public void OnRemovalResetsTheUserIdSendsTheStatisticAndLogsAFeedbackPageThatCannotOpen()
+        {
+            using var sandbox = new Sandbox();
+            var installer = sandbox.ZeroInstall(WriteFeed(sandbox, "1.0"));
+
+            installer.OnRemoval();
+
+            sandbox.UserIdRepository.Verify(repository => repository.Reset());
+            sandbox.InstallerViewModel.Verify(viewModel => viewModel.SendUninstallStatistic());
+            sandbox.Logger.Verify(logger => logger.Error(It.IsAny<string>(), It.IsAny<object[]>()));
+        }
+
+        [Fact]
+        public void RestartRunsTheFeed()
+        {
+            using var sandbox = new Sandbox();
+            var installer = sandbox.ZeroInstall(WriteFeed(sandbox, "1.0"));
+
+            installer.Restart();
+
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(sandbox.Folder, "started")), TimeSpan.FromSeconds(30)));
+        }
+
+        /// <summary>
+        /// Writes a local feed of one version whose program creates the file "started" in the
+        /// sandbox.
+        /// </summary>
+        private static FeedUri WriteFeed(Sandbox sandbox, string version)
+        {
+            var program = Path.Combine(sandbox.Folder, "run.sh");
+            File.WriteAllText(program, $"#!/bin/sh\ntouch '{Path.Combine(sandbox.Folder, "started")}'\n");
+            System.Diagnostics.Process.Start("chmod", $"+x \"{program}\"").WaitForExit();
+            var feed = Path.Combine(sandbox.Folder, "feed.xml");
+            File.WriteAllText(feed, $@"<?xml version=""1.0"" ?>
+<interface xmlns=""http://zero-install.sourceforge.net/2004/injector/interface"">
+  <name>App</name>
+  <summary>test app</summary>
+  <implementation id=""."" local-path=""."" version=""{version}"" main=""run.sh"" />
+</interface>");
+            return new FeedUri(feed);
+        }
+    }
+}
