@@ -322,10 +322,7 @@ namespace DeepL.Views.Installer
 
         private void OnUpdate()
         {
-            this.RunWithUpdateManager(mgr =>
-            {
-                mgr.CreateShortcutForThisExe();
-            });
+            this.RunWithUpdateManager(this.CreateStartMenuShortcut);
 
             this.Run(() => this.EnableAutoRun());
             this.Run(this.CreateShellRegistryEntry);
@@ -586,10 +583,11 @@ namespace DeepL.Views.Installer
         {
             mgr.CreateShortcutForThisExe();
 
-            // Moves a shortcut left in the old DeepL SE folder to the Programs root, then removes
-            // that folder if empty.
+            // Moves a shortcut left in the old DeepL SE folder to the Programs root, replacing the
+            // one an earlier install put there, then removes that folder if empty.
             if (File.Exists(oldStartMenuShortcutFile))
             {
+                File.Delete(newStartMenuShortcutFile);
                 File.Move(oldStartMenuShortcutFile, newStartMenuShortcutFile);
                 if (Directory.Exists(startMenuDeepLShortcutFolder))
                 {

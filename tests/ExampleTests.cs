@@ -12,7 +12,7 @@ namespace Installer.Tests
         private static readonly string Example = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Example.exe");
 
         [Fact]
-        public void InstallHookWritesEntriesShortcutsAndKeyAndUninstallHookRemovesThem()
+        public void InstallAndUpdateHooksWriteEntriesShortcutsAndKeyAndUninstallHookRemovesThem()
         {
             var home = Path.Combine(Path.GetTempPath(), "installer-example-" + Guid.NewGuid().ToString("N"));
             var localAppData = Path.Combine(home, "data");
@@ -23,7 +23,7 @@ namespace Installer.Tests
             Directory.CreateDirectory(Path.Combine(localAppData, "DeepL SE"));
             try
             {
-                Assert.Contains("Statistic: installed", Run(home, "--squirrel-install 1.0.0", "--squirrel-firstrun"));
+                Assert.Contains("Statistic: installed", Run(home, "--squirrel-install 1.0.0", "--squirrel-firstrun", "--squirrel-updated 1.1.0"));
 
                 var displayIcon = Values(uninstallEntry)["DisplayIcon"];
                 Assert.Equal(Path.Combine(localAppData, "DeepL", "app.ico"), displayIcon);
