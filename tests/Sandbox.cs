@@ -52,6 +52,11 @@ namespace Installer.Tests
 
         public RegistryManager Registry { get; }
 
+        /// <summary>
+        /// The file that a program written by WriteProgram creates when it runs.
+        /// </summary>
+        public string Started => Path.Combine(this.Folder, "started");
+
         public Mock<IAppInfoViewModel> AppInfo { get; } = new Mock<IAppInfoViewModel>();
 
         public Mock<IInstallerViewModel> InstallerViewModel { get; } = new Mock<IInstallerViewModel>();
@@ -80,6 +85,12 @@ namespace Installer.Tests
             this.Registry,
             this.Logger.Object,
             this.disposables);
+
+        public void WriteProgram(string path)
+        {
+            File.WriteAllText(path, $"#!/bin/sh\ntouch '{this.Started}'\n");
+            System.Diagnostics.Process.Start("chmod", $"+x \"{path}\"").WaitForExit();
+        }
 
         public void Dispose()
         {

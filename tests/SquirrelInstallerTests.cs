@@ -2,7 +2,6 @@ namespace Installer.Tests
 {
     using System;
     using System.Collections.Generic;
-    using System.Diagnostics;
     using System.IO;
     using System.IO.Compression;
     using System.Net;
@@ -123,18 +122,16 @@ namespace Installer.Tests
             using var sandbox = new Sandbox();
             var installer = sandbox.Squirrel();
             var launcher = Path.Combine(Path.GetDirectoryName(typeof(SquirrelInstaller).Assembly.Location), "..", sandbox.AppName + ".exe");
-            var started = Path.Combine(sandbox.Folder, "started");
 
             Assert.False(installer.CanRestart);
             installer.Restart();
 
-            File.WriteAllText(launcher, $"#!/bin/sh\ntouch '{started}'\n");
+            sandbox.WriteProgram(launcher);
             try
             {
-                Process.Start("chmod", $"+x \"{launcher}\"").WaitForExit();
                 Assert.True(installer.CanRestart);
                 installer.Restart();
-                Assert.True(SpinWait.SpinUntil(() => File.Exists(started), TimeSpan.FromSeconds(10)));
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(sandbox.Started), TimeSpan.FromSeconds(10)));
             }
             finally
             {

@@ -74,18 +74,15 @@ namespace Installer.Tests
 
             installer.Restart();
 
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(sandbox.Folder, "started")), TimeSpan.FromSeconds(30)));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(sandbox.Started), TimeSpan.FromSeconds(30)));
         }
 
         /// <summary>
-        /// Writes a local feed of one version whose program creates the file "started" in the
-        /// sandbox.
+        /// Writes a local feed of one version whose program creates the sandbox's Started file.
         /// </summary>
         private static FeedUri WriteFeed(Sandbox sandbox, string version)
         {
-            var program = Path.Combine(sandbox.Folder, "run.sh");
-            File.WriteAllText(program, $"#!/bin/sh\ntouch '{Path.Combine(sandbox.Folder, "started")}'\n");
-            System.Diagnostics.Process.Start("chmod", $"+x \"{program}\"").WaitForExit();
+            sandbox.WriteProgram(Path.Combine(sandbox.Folder, "run.sh"));
             var feed = Path.Combine(sandbox.Folder, "feed.xml");
             File.WriteAllText(feed, $@"<?xml version=""1.0"" ?>
 <interface xmlns=""http://zero-install.sourceforge.net/2004/injector/interface"">
