@@ -1,6 +1,7 @@
 using System;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Threading;
 using System.Threading.Tasks;
 using DeepL.Utilities;
 using DeepL.Utilities.Extensions;
@@ -97,9 +98,15 @@ namespace DeepL.Views.Installer
         public void CheckForUpdates()
         {
             // The continuation clears the field whether the download succeeded, failed or was
-            // cancelled, so IsUpdateActive returns to false in every case. A second call while one
-            // is running replaces the stored task, so waiting only covers the newest download.
-            update = DownloadUpdate().ContinueWith(_ => update = null);
+            // cancelled, so IsUpdateActive returns to false in every case, and then rethrows the
+            // download's exception. A second call while one is running replaces the stored task, so
+            // waiting only covers the newest download, and only the newest clears the field.
+            Task? task = null;
+            task = update = DownloadUpdate().ContinueWith(t =>
+            {
+                Interlocked.CompareExchange(ref update, null, task);
+                t.GetAwaiter().GetResult();
+            });
         }
 
         public event EventHandler<NewVersionDownloadedEventArgs>? NewVersionDownloaded;

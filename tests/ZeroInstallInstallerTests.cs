@@ -31,6 +31,18 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void WaitUntilUpdateCompleteRethrowsAFailedDownload()
+        {
+            using var sandbox = new Sandbox();
+            var installer = sandbox.ZeroInstall(new FeedUri(Path.Combine(sandbox.Folder, "missing.xml")));
+
+            installer.CheckForUpdates();
+
+            Assert.Throws<AggregateException>(installer.WaitUntilUpdateComplete);
+            Assert.False(installer.IsUpdateActive);
+        }
+
+        [Fact]
         public void AutorunIsIntegratedInTheBackgroundWhileBusyAndReadBackByANewInstaller()
         {
             using var sandbox = new Sandbox();
