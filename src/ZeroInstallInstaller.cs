@@ -59,8 +59,12 @@ namespace DeepL.Views.Installer
             observeIsAutorunEnabledBusy = new BehaviorSubject<bool>(false).DisposeLaterBy(compositeDisposable);
 
             // The initial state is read in the background so the constructor does not block on the
-            // launcher. Until that read finishes, the subject reports false.
-            Task.Run(GetIsAutorunEnabled).ContinueWith(async t => observeIsAutorunEnabled.OnNext(await t.ConfigureAwait(false)));
+            // launcher. Until that read finishes, the subject reports false; a failed read is logged.
+            Task.Run(GetIsAutorunEnabled).ContinueWith(t =>
+            {
+                if (t.IsFaulted) logger.Error("Reading the autorun state failed. Exception: {e}", t.Exception);
+                else observeIsAutorunEnabled.OnNext(t.Result);
+            });
         }
 
         public bool IsFirstRun => userIdRepository.IsFirstRun;
@@ -128,20 +132,36 @@ namespace DeepL.Views.Installer
         async Task EnableAutoRun()
         {
             // The busy flag is raised before the integration call and lowered after the state has
-            // been read again. If the call throws, the flag stays true because nothing resets it.
+            // been read again, or after a failed call has been logged.
             observeIsAutorunEnabledBusy.OnNext(true);
-            await zeroInstall.IntegrateAsync(feedUri, new[] { "auto-start" }, null).ConfigureAwait(false);
-            // The state is read back from the launcher rather than assumed, so the observable
-            // reflects what the integration actually applied.
-            observeIsAutorunEnabled.OnNext(await GetIsAutorunEnabled().ConfigureAwait(false));
+            try
+            {
+                await zeroInstall.IntegrateAsync(feedUri, new[] { "auto-start" }, null).ConfigureAwait(false);
+                // The state is read back from the launcher rather than assumed, so the observable
+                // reflects what the integration actually applied.
+                observeIsAutorunEnabled.OnNext(await GetIsAutorunEnabled().ConfigureAwait(false));
+            }
+            catch (Exception ex)
+            {
+                logger.Error("Enabling autorun failed. Exception: {e}", ex);
+            }
+
             observeIsAutorunEnabledBusy.OnNext(false);
         }
 
         async Task DisableAutoRun()
         {
             observeIsAutorunEnabledBusy.OnNext(true);
-            await zeroInstall.IntegrateAsync(feedUri, null, new[] { "auto-start" }).ConfigureAwait(false);
-            observeIsAutorunEnabled.OnNext(await GetIsAutorunEnabled().ConfigureAwait(false));
+            try
+            {
+                await zeroInstall.IntegrateAsync(feedUri, null, new[] { "auto-start" }).ConfigureAwait(false);
+                observeIsAutorunEnabled.OnNext(await GetIsAutorunEnabled().ConfigureAwait(false));
+            }
+            catch (Exception ex)
+            {
+                logger.Error("Disabling autorun failed. Exception: {e}", ex);
+            }
+
             observeIsAutorunEnabledBusy.OnNext(false);
         }
 
@@ -169,8 +189,8 @@ namespace DeepL.Views.Installer
             set
             {
                 // The setter returns at once. The new value appears through
-                // ObserveIsAutorunEnabled only after the background call completes, and any
-                // exception stays inside the discarded task.
+                // ObserveIsAutorunEnabled only after the background call completes; a failure is
+                // logged there.
                 if (value) Task.Run(EnableAutoRun);
                 else Task.Run(DisableAutoRun);
             }

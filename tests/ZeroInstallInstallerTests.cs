@@ -66,6 +66,22 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void AFailedIntegrationIsLoggedAndLowersTheBusyFlag()
+        {
+            using var sandbox = new Sandbox();
+            File.WriteAllText(Path.Combine(sandbox.Folder, "zero-install-stand-in"), string.Empty);
+            IAutoRunRepository autoRun = sandbox.ZeroInstall(WriteFeed(sandbox, "1.0"));
+            var busy = new ConcurrentQueue<bool>();
+            using var subscription = autoRun.ObserveIsAutorunEnabledBusy.Subscribe(busy.Enqueue);
+
+            autoRun.IsAutorunEnabled = true;
+
+            Assert.True(SpinWait.SpinUntil(() => busy.Count == 3, TimeSpan.FromSeconds(10)));
+            Assert.False(autoRun.IsAutorunEnabled);
+            sandbox.Logger.Verify(logger => logger.Error(It.IsAny<string>(), It.IsAny<object[]>()));
+        }
+
+        [Fact]
         public void OnRemovalResetsTheUserIdSendsTheStatisticAndLogsAFeedbackPageThatCannotOpen()
         {
             using var sandbox = new Sandbox();
