@@ -108,9 +108,10 @@ namespace DeepL.Views.Installer
             // interface setter are not pushed.
             this.observeIsAutorunEnabled = new BehaviorSubject<bool>(this.IsAutorunEnabled())
                 .DisposeLaterBy(compositeDisposable);
-            // Runs after the subject exists, and since it can itself enable autorun, the seeded
-            // value may already be stale.
+            // Runs after the subject exists and can itself enable autorun, so the state is read
+            // again after it.
             this.TryMigrateToNewAutoRunBehaviour();
+            this.observeIsAutorunEnabled.OnNext(this.IsAutorunEnabled());
         }
 
         public bool IsFirstRun { get; private set; }
