@@ -143,7 +143,8 @@ namespace DeepL.Views.Installer
             {
                 var registryKeyInfo = this.registryManager.Get(Constants.DeepLRegistrySettings);
                 // An Uninstalled value left by an earlier install marks this as a reinstall.
-                if (registryKeyInfo.OpenKey()?.GetValue(Constants.DeepLRegistrySettingsUninstalled) is { })
+                using var key = registryKeyInfo.OpenKey();
+                if (key?.GetValue(Constants.DeepLRegistrySettingsUninstalled) is { })
                 {
                     this.appInfo.PublishReinstalledStatistic();
                 }
@@ -220,14 +221,14 @@ namespace DeepL.Views.Installer
 
         private void CreateShellRegistryEntry()
         {
-            var key = this.shellKeyInfo.CreateOrOpenKey();
+            using var key = this.shellKeyInfo.CreateOrOpenKey();
             key.SetValue(string.Empty, Texts.app_windows_menu_shortcut);
             key.SetValue("Icon", exeLocation);
             // Limits the menu entry to the supported extensions, e.g. ".txt OR .docx".
             key.SetValue("AppliesTo", string.Join(" OR ", this.installerViewModel.ContextMenuSupportedFileExtensions));
             key.SetValue("MultiSelectModel", "Single");
 
-            var command = key.CreateSubKey("command");
+            using var command = key.CreateSubKey("command");
             // Quotes both paths so spaces in the install folder or in the clicked file do not
             // split arguments.
             command.SetValue(string.Empty, "\"" + exeLocation + "\" \"%1\"");
@@ -241,7 +242,7 @@ namespace DeepL.Views.Installer
             var targetPath = Path.Combine(updateManager.RootAppDirectory, appIcoPath);
             File.Copy(sourceFilePath, targetPath, true);
 
-            var uninstallKey = this.uninstallKeyInfo.CreateOrOpenKey();
+            using var uninstallKey = this.uninstallKeyInfo.CreateOrOpenKey();
             uninstallKey.SetValue("DisplayIcon", targetPath);
         }
 
@@ -354,7 +355,7 @@ namespace DeepL.Views.Installer
             try
             {
                 var autoRunKeyInfo = this.registryManager.Get(autoRunKeyName);
-                var autoRunKey = autoRunKeyInfo.OpenKey();
+                using var autoRunKey = autoRunKeyInfo.OpenKey();
 
                 // The old Run value is deleted only once the startup shortcut was written, so
                 // autorun never ends up disabled by migration.

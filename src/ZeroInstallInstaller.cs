@@ -85,7 +85,7 @@ namespace DeepL.Views.Installer
             {
                 var installInfo = registryManager.Get(@"SOFTWARE\DeepL");
 
-                var key = installInfo.OpenKey();
+                using var key = installInfo.OpenKey();
                 // Only the presence of the "Uninstalled" value matters, not its content. A missing
                 // key counts as a fresh install.
                 var wasUninstalled = key?.GetValue("Uninstalled") != null;
