@@ -4,7 +4,6 @@ namespace DeepL.Views.Installer
     using System.Reactive.Concurrency;
     using System.Reactive.Disposables;
     using System.Reactive.Linq;
-    using System.Windows;
     using DeepL.Utilities.Extensions;
     using DeepL.Utilities.Scheduling;
     using DeepL.ViewModels.Installer;

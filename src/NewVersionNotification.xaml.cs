@@ -1,7 +1,6 @@
 namespace DeepL.Views.Installer
 {
     using System.Windows.Controls;
-    using DeepL.Utilities.Scheduling;
     using DeepL.ViewModels.Installer;
 
     /// <summary>

@@ -7,12 +7,10 @@ namespace DeepL.Views.Installer
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
-    using System.Net.Http;
     using System.Reactive.Disposables;
     using System.Reactive.Linq;
     using System.Reactive.Subjects;
     using System.Reflection;
-    using System.Security.Permissions;
     using NuGet;
     using DeepL.NativeApps.Windows.Texts;
     using DeepL.Utilities.Extensions;
