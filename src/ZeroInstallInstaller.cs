@@ -53,8 +53,6 @@ namespace DeepL.Views.Installer
 
             zeroInstall = ZeroInstallClient.Detect;
 
-            this.installerViewModel = installerViewModel;
-
             observeIsAutorunEnabled = new BehaviorSubject<bool>(false).DisposeLaterBy(compositeDisposable);
             observeIsAutorunEnabledBusy = new BehaviorSubject<bool>(false).DisposeLaterBy(compositeDisposable);
 
@@ -125,8 +123,8 @@ namespace DeepL.Views.Installer
 
         async Task<bool> GetIsAutorunEnabled()
         {
-            var isAutorunEnabled = await zeroInstall.GetIntegrationAsync(feedUri).ConfigureAwait(false);
-            return isAutorunEnabled.Contains("auto-start");
+            var integrations = await zeroInstall.GetIntegrationAsync(feedUri).ConfigureAwait(false);
+            return integrations.Contains("auto-start");
         }
 
         async Task EnableAutoRun()
