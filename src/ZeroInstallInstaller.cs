@@ -81,12 +81,12 @@ namespace DeepL.Views.Installer
             // first-run path.
             try
             {
-                var installInfo = registryManager.Get(@"SOFTWARE\DeepL");
+                var installInfo = registryManager.Get(Constants.DeepLRegistrySettings);
 
                 using var key = installInfo.OpenKey();
                 // Only the presence of the "Uninstalled" value matters, not its content. A missing
                 // key counts as a fresh install.
-                var wasUninstalled = key?.GetValue("Uninstalled") != null;
+                var wasUninstalled = key?.GetValue(Constants.DeepLRegistrySettingsUninstalled) != null;
 
                 if (wasUninstalled) appInfoViewModel.PublishReinstalledStatistic();
                 else appInfoViewModel.PublishInstalledStatistic();
@@ -208,7 +208,7 @@ namespace DeepL.Views.Installer
             // Equal versions or a missing version string raise no event. For example, "2.10"
             // against "2.9" is newer by alphanumeric order, where plain string order would rank it
             // older.
-            var isThereUpdate   = version != null && alphaNumericComparer.Compare(version!, appInfoViewModel.Version.ToString()) > 0;
+            var isThereUpdate   = version != null && alphaNumericComparer.Compare(version, appInfoViewModel.Version.ToString()) > 0;
 
             if (isThereUpdate)
             {
