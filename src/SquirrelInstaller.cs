@@ -209,10 +209,9 @@ namespace DeepL.Views.Installer
 
         private UpdateManager CreateUpdateManager(bool useCustomFileDownloader)
         {
-            var appName = this.appInfo.AppName;
             return new UpdateManager(
                 this.UpdateUrl.FullPathWithQuery,
-                appName,
+                this.appInfo.AppName,
                 null,
                 useCustomFileDownloader ? this.CreateFileDownloader() : null);
         }
@@ -605,7 +604,7 @@ namespace DeepL.Views.Installer
 
         private void RemoveStartMenuShortcut(UpdateManager mgr)
         {
-            if ((File.Exists(newStartMenuShortcutFile)))
+            if (File.Exists(newStartMenuShortcutFile))
             {
                 if (!Directory.Exists(startMenuDeepLShortcutFolder))
                 {
