@@ -44,7 +44,7 @@ namespace DeepL.Views.Installer
         private static readonly string startupShellFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Startup), "DeepL.lnk");
 
-        // used in candidate dir cleanup
+        // Start-menu Programs folder, where install moves the shortcut
         private static readonly string startMenuFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), @"Programs");
         /// <summary>
@@ -561,7 +561,7 @@ namespace DeepL.Views.Installer
 
         public void WaitUntilUpdateComplete()
         {
-            // maximum time
+            // time waited so far
             var overallTime = 0;
             // Polls every 100 ms; returns after at most 60 s even if the update is still active.
             while (this.IsUpdateActive && overallTime < updateTotalWaitInMilliseconds)
